@@ -1,0 +1,21 @@
+using System;
+using System.ServiceModel;
+
+namespace KactusDiscovery
+{
+    /// <summary>
+    /// Opens a session channel of contract T to the application server at valueA (host) and
+    /// valueB (port); the endpoint is named after the contract.
+    /// </summary>
+    public class ServiceWrapper<T>
+    {
+        public T Channel { get; private set; }
+
+        public ServiceWrapper(String valueA, String valueB)
+        {
+            ChannelFactory<T> factory = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None),
+                new EndpointAddress("net.tcp://" + valueA + ":" + valueB + "/" + typeof(T).Name));
+            Channel = factory.CreateChannel();
+        }
+    }
+}

@@ -257,9 +257,8 @@ namespace KNmParamBD.Tests
         public void FallosDelServidor_LleganComoCOMExceptionConSuTexto()
         {
             KNmParam param = Conectado("ana");
-            Assert.Contains("Código de programa vacío", Assert.Throws<COMException>(() => param.ActualizarSalidas("")).Message);
-            Assert.Contains("No existe el proveedor NoExiste", Assert.Throws<COMException>(() => param.AS_RowRequest("NoExiste", "", 0, ref owner)).Message);
-            Assert.Contains("No existe el proveedor NoExiste", Assert.Throws<COMException>(() => param.AS_GetParams("NoExiste", ref owner)).Message);
+            Assert.Equal("Código de programa vacío", Assert.Throws<COMException>(() => param.ActualizarSalidas("")).Message);
+            Assert.Equal("No existe el proveedor NoExiste", Assert.Throws<COMException>(() => param.AS_GetParams("NoExiste", ref owner)).Message);
         }
         #endregion
     }

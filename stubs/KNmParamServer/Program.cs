@@ -11,6 +11,7 @@ using KNmParamBD.ServiceReference;
 
 namespace KNmParamServer
 {
+    // Mono sends a FaultException's own text to the client only with IncludeExceptionDetailInFaults.
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerSession, IncludeExceptionDetailInFaults = true)]
     public class KNmParamServicio : IKNmParamWCF
     {

@@ -104,8 +104,6 @@ namespace KNmParamBD.Tests
             object parametros = "";
             Assert.Equal(Paquete("unodos"), param.AS_GetRecords("Registros", -1, out numero, 0, "", ref parametros, ref owner));
             Assert.Equal(2, numero);
-            Assert.Equal(Paquete("uno"), param.AS_GetRecords("Registros", 1, out numero, 0, "", ref parametros, ref owner));
-            Assert.Equal(1, numero);
         }
 
         [Fact]

@@ -10,7 +10,9 @@ namespace KNmParamBD.Tests
     public class KNmParamTests : IClassFixture<ServidorPrueba>, IDisposable
     {
         readonly ServidorPrueba servidor;
-        // Mono's client stalls with many sessions left open in one process, so each test closes its own.
+        // Under Mono, many sessions left open in one process stall the client, and a session opened
+        // just as another closes can be lost by the server's listener: each test closes its own,
+        // then gives the server a moment.
         readonly List<KNmParam> abiertos = new List<KNmParam>();
         object owner = null;
         object salida;
@@ -25,6 +27,7 @@ namespace KNmParamBD.Tests
         public void Dispose()
         {
             abiertos.ForEach(p => p.Dispose());
+            System.Threading.Thread.Sleep(300);
         }
 
         KNmParam Nuevo()

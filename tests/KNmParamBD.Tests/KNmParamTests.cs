@@ -170,8 +170,7 @@ namespace KNmParamBD.Tests
         {
             KNmParam param = Conectado("ana");
             param.ActualizarSalidas("NMPRG01");
-            servidor.Esperar(() => servidor.Lineas.Contains("Salida actualizada: NMPRG01"));
-            Assert.Contains("Salida actualizada: NMPRG01", servidor.Lineas);
+            Assert.True(servidor.Esperar(() => servidor.Lineas.Contains("Salida actualizada: NMPRG01")));
         }
 
         [Fact]

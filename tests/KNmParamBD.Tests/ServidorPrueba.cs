@@ -38,13 +38,14 @@ namespace KNmParamBD.Tests
             Esperar(() => Lineas.Count > antes);
         }
 
-        public void Esperar(Func<bool> condicion)
+        public bool Esperar(Func<bool> condicion)
         {
             for (int i = 0; i < 200; i++)
             {
-                lock (Lineas) { if (condicion()) return; }
+                lock (Lineas) { if (condicion()) return true; }
                 Thread.Sleep(50);
             }
+            return false;
         }
 
         public void Detener()

@@ -301,11 +301,11 @@ namespace KNmParamBD
         /// <summary>
         /// Rebuilds the channel from the endpoint values saved by the last Set_Appserver and
         /// repeats the last ProgramLogin with its saved input. It relies on both having been called
-        /// first; before that g_valueA, g_valueB and g_data_in are null.
+        /// first; before that g_servidor, g_puerto and g_data_in are null.
         /// </summary>
         private void InicializaServer()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_servidor, g_puerto);
             // A result of 1 from the login is taken as a failure and surfaces its error text as a
             // COMException. ProgramLogin turns communication and timeout errors into a 0 result,
             // so a reconnect that still cannot reach the server does not throw here; the retried
@@ -320,21 +320,21 @@ namespace KNmParamBD
         Object g_data_in;
         Object g_data_out;
         String g_Txterror;
-        String g_valueA;
-        String g_valueB;
+        String g_servidor;
+        String g_puerto;
         #endregion
 
         public KNmParam()
         {                      
         }
 
-        public void Set_Appserver(String valueA, String valueB)
+        public void Set_Appserver(String pStServidor, String pStPuerto)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_servidor = pStServidor;
+            g_puerto = pStPuerto;
             // Each call builds a new channel and drops the reference to the old one without
             // closing it; the endpoint values are kept for later reconnects.
-            com = (new ServiceWrapper<ServiceReference.IKNmParamWCF>(valueA, valueB)).Channel;
+            com = (new ServiceWrapper<ServiceReference.IKNmParamWCF>(pStServidor, pStPuerto)).Channel;
         }
 
         public int ProgramLogin(Object p_data_in, out Object p_data_out, out String p_txtError)
@@ -658,7 +658,7 @@ namespace KNmParamBD
     [ComVisible(true)]
     public interface IKNmParam
     {
-        void Set_Appserver(String valueA, String valueB);
+        void Set_Appserver(String pStServidor, String pStPuerto);
         int ProgramLogin(Object p_data_in, out Object p_data_out, out String p_txtError);
         int Generic(Object pDataIN, out Object pDataOUT);
         System.DateTime BuscarFechaServidor();

@@ -103,27 +103,27 @@ namespace KNmParamBD
                 Params = "";
             }
 
-            Object[] ioPequeno;
+            Object[] ioParamsArray;
 
             // After the DBNull swap above, Params is never DBNull here, so this test only checks
             // for an array; any scalar, including the empty string, is wrapped as the single
             // element of a one-item array because the service contract takes object[].
             if (Params is Object[] && !(Params is DBNull))
             {
-                ioPequeno = (Object[])Params;
+                ioParamsArray = (Object[])Params;
             }
             else
             {
-                ioPequeno = new Object[1];
-                ioPequeno[0] = Params;
+                ioParamsArray = new Object[1];
+                ioParamsArray[0] = Params;
             }
 
             try
             {
-                Res = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref ioPequeno, ref OwnerData);
+                Res = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref ioParamsArray, ref OwnerData);
                 // Params is reset to an empty string after every call, on the first try and on a
                 // retry alike, so the caller never gets back an array the service may have changed
-                // through ioPequeno.
+                // through ioParamsArray.
                 Params = "";
 
                 return Res;
@@ -135,7 +135,7 @@ namespace KNmParamBD
             catch (CommunicationException CEx)
             {
                 InicializaServer();
-                Res = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref ioPequeno, ref OwnerData);
+                Res = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref ioParamsArray, ref OwnerData);
                 Params = "";
 
                 return Res;
@@ -143,7 +143,7 @@ namespace KNmParamBD
             catch (TimeoutException TEx)
             {
                 InicializaServer();
-                Res = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref ioPequeno, ref OwnerData);
+                Res = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref ioParamsArray, ref OwnerData);
                 Params = "";
 
                 return Res;
@@ -156,23 +156,23 @@ namespace KNmParamBD
 
         public object AS_DataRequest(string ProviderName, object Data)
         {
-            Object[] ioPequeno;
+            Object[] ioDataArray;
             // Any non-DBNull Data is cast straight to Object[], so a scalar variant fails with an
             // InvalidCastException, which the general catch reports as a COMException. This cast
             // happens outside the try, so it is actually thrown as a raw exception.
             if (!(Data is DBNull))
             {
-                ioPequeno = (Object[])Data;
+                ioDataArray = (Object[])Data;
             }
             else
             {
-                ioPequeno = new Object[1];
-                ioPequeno[0] = "";
+                ioDataArray = new Object[1];
+                ioDataArray[0] = "";
             }
 
             try
             {
-                return com.AS_DataRequest(ProviderName, ioPequeno);
+                return com.AS_DataRequest(ProviderName, ioDataArray);
             }
             catch (FaultException Ex)
             {
@@ -181,7 +181,7 @@ namespace KNmParamBD
             catch (CommunicationException CEx)
             {
                 InicializaServer();
-                return com.AS_DataRequest(ProviderName, ioPequeno);
+                return com.AS_DataRequest(ProviderName, ioDataArray);
             }
             catch (TimeoutException TEx)
             {

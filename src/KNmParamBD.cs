@@ -432,9 +432,7 @@ namespace KNmParamBD
         {
             try
             {
-                System.DateTime dtFec;
-                dtFec = com.BuscarFechaServidor();
-                return dtFec;
+                return com.BuscarFechaServidor();
             }
             catch (FaultException Ex)
             {
@@ -515,11 +513,8 @@ namespace KNmParamBD
             {
                 Object[] ioDataINArray;
                 ioDataINArray = (Object[])pDataIN;
-                Int32 iRes;
 
-                iRes = com.GenerarRMT(ioDataINArray);
-
-                return iRes;
+                return com.GenerarRMT(ioDataINArray);
             }
             catch (FaultException Ex)
             {
@@ -546,7 +541,6 @@ namespace KNmParamBD
                 Object[] ioDataINArray;
                 ioDataINArray = (Object[])pDataIN;
                 com.AsignaEmpresa(ioDataINArray);
-                return;
             }
             catch (FaultException Ex)
             {

@@ -32,7 +32,7 @@ namespace KNmParamBD
                 Res = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
 
                 // A null result from the service becomes DBNull.Value, presumably so the COM
-                // caller gets an empty variant instead of nothing; the retry paths below do the
+                // caller gets an empty variant instead of nothing; the retry path below does the
                 // same.
                 if (Res == null)
                 {
@@ -66,17 +66,10 @@ namespace KNmParamBD
             }
             catch (TimeoutException TEx)
             {
+                // The server may have applied the delta before the timeout, so it is not sent
+                // again; the channel is rebuilt for the next call.
                 InicializaServer();
-                Res = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-
-                if (Res == null)
-                {
-                    return System.DBNull.Value;
-                }
-                else
-                {
-                    return Res;
-                }
+                throw (new COMException(TEx.GetType().FullName + Message));
             }
             catch (Exception Ex)
             {
@@ -309,7 +302,7 @@ namespace KNmParamBD
             // A result of 1 from the login is taken as a failure and surfaces its error text as a
             // COMException. ProgramLogin turns communication and timeout errors into a 0 result,
             // so a reconnect that still cannot reach the server does not throw here; the retried
-            // call that follows then meets the error again.
+            // call that follows, if any, then meets the error again.
             if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
             {
                 throw (new COMException(g_Txterror));
@@ -601,19 +594,10 @@ namespace KNmParamBD
             }
             catch (TimeoutException TEx)
             {
-                Object[] ioDataINArray2;
-                Object[] ioDataOUTArray2;
-                Int32 iRes2;
-
+                // The server may still complete the statement, so it is not executed again; the
+                // channel is rebuilt for the next call.
                 InicializaServer();
-
-                ioDataINArray2 = (Object[])pDataIN;
-
-                iRes2 = com.EjecutarSQL(ioDataINArray2, out ioDataOUTArray2, out pStError);
-
-                pDataOUT = ioDataOUTArray2;
-
-                return iRes2;
+                throw (new COMException(TEx.GetType().FullName + "  " + Message));
             }
             catch (Exception Ex)
             {

@@ -184,6 +184,16 @@ namespace KNmParamServer
                 pStError = "Sentencia SQL vacía";
                 return 1;
             }
+            // A statement runs with the providers' data locked, as a database holds its tables;
+            // WAITFOR DELAY 'hh:mm:ss' keeps them that long.
+            lock (Proveedores)
+            {
+                if (sentencia.StartsWith("WAITFOR DELAY "))
+                {
+                    Thread.Sleep(TimeSpan.Parse(sentencia.Substring(14).Trim('\'')));
+                }
+                Console.WriteLine("Sentencia ejecutada: " + sentencia);
+            }
             pDataOUT = new object[] { sentencia, usuario };
             pStError = "";
             return 0;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace KNmParamBD.Tests
@@ -199,7 +200,7 @@ namespace KNmParamBD.Tests
         }
 
         [Fact]
-        public void Reconexion_EjecutarSQLReintentaYLosDemasNo()
+        public void Reconexion_AS_GetRecordsReintentaYLosDemasNo()
         {
             KNmParam param = Conectado("ana");
             KNmParam otro = Conectado("luis");
@@ -211,6 +212,10 @@ namespace KNmParamBD.Tests
             Assert.Throws<COMException>(() => otro.GenerarRMT(new object[] { "a" }));
             servidor.Iniciar();
 
+            // Under Mono the dropped session shows up as a timeout, which AS_GetRecords retries.
+            Aplicar(Conectado("luis"), "Reconexion", "a");
+            parametros = "";
+            Assert.Equal(Paquete("a"), param.AS_GetRecords("Reconexion", -1, out numero, 0, "", ref parametros, ref owner));
             Assert.Equal(0, param.EjecutarSQL(new object[] { "SELECT 1" }, out salida, out error));
             Assert.Equal(new object[] { "SELECT 1", "ana" }, (object[])salida);
             otro.Dispose();
@@ -259,6 +264,25 @@ namespace KNmParamBD.Tests
             KNmParam param = Conectado("ana");
             Assert.Equal("Código de programa vacío", Assert.Throws<COMException>(() => param.ActualizarSalidas("")).Message);
             Assert.Equal("No existe el proveedor NoExiste", Assert.Throws<COMException>(() => param.AS_GetParams("NoExiste", ref owner)).Message);
+        }
+
+        [Fact]
+        public async Task Timeout_NoVuelveAEnviarLasEscrituras()
+        {
+            // The client waits a minute for an answer; the statement keeps the providers locked
+            // ten seconds longer, so both calls time out after the server has taken them.
+            KNmParam param = Conectado("ana");
+            KNmParam otro = Conectado("luis");
+            string sentencia = "WAITFOR DELAY '00:01:10'";
+            Task sql = Task.Run(() => Assert.Throws<COMException>(() => otro.EjecutarSQL(new object[] { sentencia }, out salida, out error)));
+            System.Threading.Thread.Sleep(2000);
+
+            Assert.Throws<COMException>(() => Aplicar(param, "Timeout", "fila"));
+            await sql;
+            Assert.True(servidor.Esperar(() => servidor.Lineas.Contains("Sentencia ejecutada: " + sentencia)));
+            System.Threading.Thread.Sleep(500);
+            object parametros = "";
+            Assert.Equal(Paquete("fila"), param.AS_GetRecords("Timeout", -1, out numero, 0, "", ref parametros, ref owner));
         }
         #endregion
     }

@@ -325,8 +325,12 @@ namespace KNmParamBD
         {
             g_servidor = pStServidor;
             g_puerto = pStPuerto;
-            // Each call builds a new channel and drops the reference to the old one without
-            // closing it; the endpoint values are kept for later reconnects.
+            // Each call builds a new channel and aborts the old one, which may be faulted; the
+            // endpoint values are kept for later reconnects.
+            if (com != null)
+            {
+                ((IClientChannel)com).Abort();
+            }
             com = (new ServiceWrapper<ServiceReference.IKNmParamWCF>(pStServidor, pStPuerto)).Channel;
         }
 
